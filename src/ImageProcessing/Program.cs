@@ -29,10 +29,10 @@ namespace ImageProcessing
 
   public enum Orientation
   {
-    North,
-    East,
-    South,
-    West
+    TopLeft,
+    TopRight,
+    BottomLeft,
+    BottomRight
   }
 
   public enum Level
@@ -55,33 +55,33 @@ namespace ImageProcessing
 
   public enum State
   {
-    Idle,
-    Running,
-    Paused,
-    Stopped
+    Level,
+    Level_2,
+    Sin_1,
+    Sin_2
   }
 
   public enum Phase
   {
-    Initial,
-    Loading,
-    Processing,
-    Rendering,
-    Finishing,
-    Complete,
+    First,
+    Second,
+    Third,
+    Fourth,
+    Fifth,
+    Sixth,
   }
 
   public enum Polarity
   {
-    Negative,
-    Positive
+    Horizontal,
+    Vertical
   }
 
   public enum Alignment
   {
-    Left,
-    Center,
-    Right
+    Horizontal,
+    Vertical,
+    Both
   }
 
   public enum Visibility
@@ -92,10 +92,10 @@ namespace ImageProcessing
 
   public enum Quality
   {
-    Draft,
-    Low,
-    Medium,
-    High
+    RGB,
+    OnlyRed,
+    OnlyGreen,
+    OnlyBlue
   }
 
   public struct Point2D
@@ -106,16 +106,16 @@ namespace ImageProcessing
 
   public enum Severity
   {
-    Info,
-    Warning,
-    Error
+    Maximum,
+    Middle,
+    Minimum
   }
 
   public enum Stage
   {
-    Input,
-    Process,
-    Output
+    Horizontal,
+    Vertical,
+    Both
   }
 
   public enum ColorChannel
