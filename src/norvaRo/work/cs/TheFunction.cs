@@ -188,7 +188,7 @@ namespace ImageProcessing
             int[,] w={{2,0,0},{0,-1,0},{0,0,-1}};
 
             if(strength)
-                return ProcessWithMatrix(ref b,w,1,127) && Negative(ref b);
+                return ProcessWithMatrix(ref b,w,1,127) && Invert(ref b);
             else
                 return ProcessWithMatrix(ref b,w,1,127);
         }
@@ -201,7 +201,7 @@ namespace ImageProcessing
             int[,] w={{0,0,0},{0,1,0},{0,0,-1}};
 
             if(strength)
-                return ProcessWithMatrix(ref b,w,1,127) && Negative(ref b);
+                return ProcessWithMatrix(ref b,w,1,127) && Invert(ref b);
             else
                 return ProcessWithMatrix(ref b,w,1,127);
         }
@@ -213,7 +213,7 @@ namespace ImageProcessing
         {
             int[,] w={{0,0,0},{0,4,-1},{0,-1,-2}};
             if(strength)
-                return ProcessWithMatrix(ref b,w,1,127) && Negative(ref b);
+                return ProcessWithMatrix(ref b,w,1,127) && Invert(ref b);
             else
                 return ProcessWithMatrix(ref b,w,1,127);
         }
@@ -459,7 +459,7 @@ namespace ImageProcessing
             int[,] w={{0,-1,0},{-1,4,-1},{0,-1,0}};
 
             if(strength)
-                return ProcessWithMatrix(ref b,w,1,127) && Negative(ref b);
+                return ProcessWithMatrix(ref b,w,1,127) && Invert(ref b);
             else
                 return ProcessWithMatrix(ref b,w,1,127);
         }
@@ -621,7 +621,7 @@ namespace ImageProcessing
         {
             int[,] w={{-1,-1,-1},{-1,8,-1},{-1,-1,-1}};
             if(strength)
-                return ProcessWithMatrix(ref b,w,1,127) && Negative(ref b);
+                return ProcessWithMatrix(ref b,w,1,127) && Invert(ref b);
             else
                 return ProcessWithMatrix(ref b,w,1,127);
         }
@@ -1032,7 +1032,7 @@ namespace ImageProcessing
                     d.Blue = ToByte(Math.Sqrt(MR*MR+mr*mr));
                 }
             DisposeAll(d,c,b0);
-            return strength ? Negative(ref b): true;
+            return strength ? Invert(ref b): true;
         }
 
         /// <summary>
@@ -3051,7 +3051,7 @@ namespace ImageProcessing
         {
             int[,] w={{-1,-1,-1},{-1,8,-1},{-1,-1,-1}};
             if(strength)
-                return ProcessWithMatrix(ref b,w,1,255) && Negative(ref b);
+                return ProcessWithMatrix(ref b,w,1,255) && Invert(ref b);
             else
                 return ProcessWithMatrix(ref b,w,1,255);
         }
@@ -3063,7 +3063,7 @@ namespace ImageProcessing
         {
             int[,] w={{-1,-2,-3,-2,-1},{-2,-3,-4,-3,-2},{-3,-4,60,-4,-3},{-2,-3,-4,-3,-2},{-1,-2,-3,-2,-1}};
             if(strength)
-                return ProcessWithMatrix(ref b,w,1,255) && Negative(ref b);
+                return ProcessWithMatrix(ref b,w,1,255) && Invert(ref b);
             else
                 return ProcessWithMatrix(ref b,w,1,255);
         }
