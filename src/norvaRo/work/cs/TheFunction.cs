@@ -155,7 +155,7 @@ namespace ImageProcessing
         public static Boolean ScaleChannels(ref Bitmap b, double blue, double green, double red)
         {
             PixelOperation fun = new PixelOperation(ScalePixel);
-            return ChangePixels(ref b, fun, blue, green, red);
+            return ChangePixels(ref b, fun, red, green, blue);
         }
 
         private static void LookupPixel(ref byte b,ref byte g, ref byte r,params double[] c1)
