@@ -251,12 +251,7 @@ namespace ImageProcessing
         {
             if(p<1||p>10)
                 return false;
-            int n=p*2+1;                //the matrix is n*n
-            int[,] w = new int[n, n];
-            for(int i=0;i<n;i++)
-                for(int j=0;j<n;j++)
-                    w[i,j]=1;
-            return ProcessWithMatrix(ref b, w, n*n, 0);
+            return Blur(ref b, p);
         }
 
         private static void SepiaPixel(ref byte b,ref byte g, ref byte r,params double[] pArgs)
