@@ -80,5 +80,106 @@ namespace ImageProcessing
                     w[i, j] = 1;
             return ProcessWithMatrix(ref b, w, n * n, 0);
         }
+
+        /// <summary>
+        /// bilinear: mix the 2x2 source pixels around (sx,sy) into (x,y) of the target
+        /// </summary>
+        public static void CopyPixel2(RgbBitmapBuffer target, RgbBitmapBuffer source, int x, int y, double sx, double sy)
+        {
+            Interpolate((i, j, ch) => source[i, j, ch], (ch, v) => target[x, y, ch] = v, ColorChannel.Red, sx, sy, 2, Linear);
+        }
+
+        /// <summary>
+        /// bicubic: cubic convolution (a=-0.5) of the 4x4 source pixels around (sx,sy)
+        /// </summary>
+        public static void CopyPixel3(RgbBitmapBuffer target, RgbBitmapBuffer source, int x, int y, double sx, double sy)
+        {
+            Interpolate((i, j, ch) => source[i, j, ch], (ch, v) => target[x, y, ch] = v, ColorChannel.Red, sx, sy, 4, t => Cubic(t, -0.5));
+        }
+
+        /// <summary>
+        /// sharper bicubic: cubic convolution (a=-1) of the 4x4 source pixels around (sx,sy)
+        /// </summary>
+        public static void CopyPixel4(RgbBitmapBuffer target, RgbBitmapBuffer source, int x, int y, double sx, double sy)
+        {
+            Interpolate((i, j, ch) => source[i, j, ch], (ch, v) => target[x, y, ch] = v, ColorChannel.Red, sx, sy, 4, t => Cubic(t, -1));
+        }
+
+        /// <summary>
+        /// Lanczos with two lobes over the 4x4 source pixels around (sx,sy)
+        /// </summary>
+        public static void CopyPixel5(RgbBitmapBuffer target, RgbBitmapBuffer source, int x, int y, double sx, double sy)
+        {
+            Interpolate((i, j, ch) => source[i, j, ch], (ch, v) => target[x, y, ch] = v, ColorChannel.Red, sx, sy, 4, Lanczos2);
+        }
+
+        /// <summary>
+        /// cubic B-spline over the 4x4 source pixels around (sx,sy), smoother than the others
+        /// </summary>
+        public static void CopyPixel6(RgbBitmapBuffer target, RgbBitmapBuffer source, int x, int y, double sx, double sy)
+        {
+            Interpolate((i, j, ch) => source[i, j, ch], (ch, v) => target[x, y, ch] = v, ColorChannel.Red, sx, sy, 4, BSpline);
+        }
+
+        /// <summary>
+        /// bilinear like CopyPixel2, over blue, green, red and alpha
+        /// </summary>
+        public static void CopyPixelArgb(Argb32BitmapBuffer target, Argb32BitmapBuffer source, int x, int y, double sx, double sy)
+        {
+            Interpolate((i, j, ch) => source[i, j, ch], (ch, v) => target[x, y, ch] = v, ColorChannel.Alpha, sx, sy, 2, Linear);
+        }
+
+        // the n*n source pixels around (sx,sy), weighted by w of the distance and divided by the weights' sum
+        private static void Interpolate(Func<int, int, ColorChannel, byte> get, Action<ColorChannel, byte> set,
+            ColorChannel last, double sx, double sy, int n, Func<double, double> w)
+        {
+            int x0 = (int)Math.Floor(sx) - n / 2 + 1;
+            int y0 = (int)Math.Floor(sy) - n / 2 + 1;
+            double[] wx = new double[n];
+            double[] wy = new double[n];
+            double sumX = 0, sumY = 0, v;
+            for (int i = 0; i < n; i++)
+            {
+                sumX += wx[i] = w(sx - x0 - i);
+                sumY += wy[i] = w(sy - y0 - i);
+            }
+            for (ColorChannel ch = ColorChannel.Blue; ch <= last; ch++)
+            {
+                v = 0;
+                for (int j = 0; j < n; j++)
+                    for (int i = 0; i < n; i++)
+                        v += get(x0 + i, y0 + j, ch) * wx[i] * wy[j];
+                set(ch, ToByte(v / (sumX * sumY) + 0.5));
+            }
+        }
+
+        private static double Linear(double t)
+        {
+            return Math.Max(0, 1 - Math.Abs(t));
+        }
+
+        private static double Cubic(double t, double a)
+        {
+            t = Math.Abs(t);
+            if (t <= 1) return (a + 2) * t * t * t - (a + 3) * t * t + 1;
+            if (t < 2) return a * t * t * t - 5 * a * t * t + 8 * a * t - 4 * a;
+            return 0;
+        }
+
+        private static double Lanczos2(double t)
+        {
+            if (t == 0) return 1;
+            if (Math.Abs(t) >= 2) return 0;
+            double p = Math.PI * t;
+            return 2 * Math.Sin(p) * Math.Sin(p / 2) / (p * p);
+        }
+
+        private static double BSpline(double t)
+        {
+            t = Math.Abs(t);
+            if (t < 1) return (3 * t * t * t - 6 * t * t + 4) / 6;
+            if (t < 2) return (2 - t) * (2 - t) * (2 - t) / 6;
+            return 0;
+        }
     }
 }
