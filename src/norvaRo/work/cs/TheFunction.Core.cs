@@ -181,5 +181,35 @@ namespace ImageProcessing
             if (t < 2) return (2 - t) * (2 - t) * (2 - t) / 6;
             return 0;
         }
+
+        /// <summary>
+        /// turn the whole picture by 'angle' degrees around (cx,cy); what the turn uncovers takes the background
+        /// </summary>
+        public static bool RotateAround(ref Bitmap b, double cx, double cy, double angle, Color background)
+        {
+            if (b.PixelFormat != PixelFormat.Format24bppRgb) return false;
+            int wi = b.Width;
+            int hi = b.Height;
+            angle = angle * Math.PI / 180;
+            double cos = Math.Cos(angle);
+            double sin = Math.Sin(angle);
+            double x3, y3;
+            Bitmap b0 = (Bitmap)b.Clone();
+            Graphics graph = Graphics.FromImage(b);
+            graph.Clear(background);
+            graph.Dispose();
+            RgbBitmapBuffer c = new RgbBitmapBuffer(b0);
+            RgbBitmapBuffer d = new RgbBitmapBuffer(b);
+            for (int y = 0; y < hi; y++)
+                for (int x = 0; x < wi; x++)
+                {
+                    x3 = (x - cx) * cos + (y - cy) * sin + cx;
+                    y3 = (y - cy) * cos - (x - cx) * sin + cy;
+                    if (x3 > -0.5 & x3 < wi - 0.5 & y3 > -0.5 & y3 < hi - 0.5)
+                        CopyPixel(d, c, x, y, x3, y3);
+                }
+            DisposeAll(d, c, b0);
+            return true;
+        }
     }
 }

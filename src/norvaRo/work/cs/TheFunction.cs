@@ -2882,7 +2882,7 @@ namespace ImageProcessing
             int hi = b.Height;
             int margin = (int)Math.Min(strokeWidth * 0.5f, strokeHeight * 0.5f);
             Bitmap b0 = b.Clone() as Bitmap;
-            Preprocess(ref b0, 40);
+            Sepia(ref b0, 40);
             float x, y, angle;
             RectangleF rect = new RectangleF(0, 0, strokeWidth, strokeHeight);
             GraphicsPath path;
