@@ -211,5 +211,59 @@ namespace ImageProcessing
             DisposeAll(d, c, b0);
             return true;
         }
+
+        /// <summary>
+        /// make b a 32bits copy, opaque inside the circles (center Red,Green and radius Blue)
+        /// and of alpha 255-strength elsewhere
+        /// </summary>
+        public static bool ApplyBorderMask(ref Bitmap b, byte strength, params RgbTriple[] gs)
+        {
+            return SetAlpha(ref b, (d, x, y) => Array.Exists(gs, g => (x - g.Red) * (x - g.Red) + (y - g.Green) * (y - g.Green) <= g.Blue * g.Blue) ? (byte)255 : (byte)(255 - strength));
+        }
+
+        /// <summary>
+        /// make b a 32bits copy, opaque inside the rectangles and of alpha 255-strength elsewhere
+        /// </summary>
+        public static bool ApplyBorderMask(ref Bitmap b, byte strength, params Rectangle[] rs)
+        {
+            return SetAlpha(ref b, (d, x, y) => Array.Exists(rs, r => r.Contains(x, y)) ? (byte)255 : (byte)(255 - strength));
+        }
+
+        /// <summary>
+        /// make b a 32bits copy whose alpha is the curve through (xs[i],ys[i]) taken at the
+        /// value of one channel (Bit0 blue, Bit1 green, Bit2 red); flat past its ends
+        /// </summary>
+        public static bool ApplyCurveLayer(ref Bitmap b, float[] xs, float[] ys, BitPosition channel)
+        {
+            if (xs.Length != ys.Length || xs.Length < 2 || channel > BitPosition.Bit2) return false;
+            byte[] curve = new byte[256];
+            for (int i = 0; i < 256; i++)
+            {
+                int k = 1;
+                while (k < xs.Length - 1 && i > xs[k]) k++;
+                double t = Math.Min(1, Math.Max(0, (i - xs[k - 1]) / (xs[k] - xs[k - 1])));
+                curve[i] = ToByte(ys[k - 1] + t * (ys[k] - ys[k - 1]) + 0.5);
+            }
+            return SetAlpha(ref b, (d, x, y) => curve[d[x, y, (ColorChannel)channel]]);
+        }
+
+        // replace a 24bits b by a 32bits copy whose alpha at (x,y) is alpha(copy,x,y)
+        private static bool SetAlpha(ref Bitmap b, Func<Argb32BitmapBuffer, int, int, byte> alpha)
+        {
+            if (b.PixelFormat != PixelFormat.Format24bppRgb) return false;
+            int wi = b.Width;
+            int hi = b.Height;
+            Bitmap b2 = new Bitmap(wi, hi, PixelFormat.Format32bppArgb);
+            Graphics graph = Graphics.FromImage(b2);
+            graph.DrawImageUnscaled(b, 0, 0);
+            graph.Dispose();
+            Argb32BitmapBuffer d = new Argb32BitmapBuffer(b2);
+            for (int y = 0; y < hi; y++)
+                for (int x = 0; x < wi; x++)
+                    d[x, y, ColorChannel.Alpha] = alpha(d, x, y);
+            DisposeAll(d, b);
+            b = b2;
+            return true;
+        }
     }
 }
