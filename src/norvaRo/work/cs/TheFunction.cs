@@ -2049,8 +2049,8 @@ namespace ImageProcessing
             int i;
             for (i = 0; i < flag; i++)
             {
-                dx[i] = (int)(COS * (i + 1) + 0.5);
-                dy[i] = (int)(SIN * (i + 1) + 0.5);
+                dx[i] = (int)Math.Floor(COS * (i + 1) + 0.5);
+                dy[i] = (int)Math.Floor(SIN * (i + 1) + 0.5);
             }
 
             int x2, y2, count, alpha, red, green, blue;
@@ -2927,8 +2927,8 @@ namespace ImageProcessing
             int[] dy = new int[flag];
             for (int i = 0; i < flag; i++)
             {
-                dx[i] = (int)(COS * (i + 1) + 0.5);
-                dy[i] = (int)(SIN * (i + 1) + 0.5);
+                dx[i] = (int)Math.Floor(COS * (i + 1) + 0.5);
+                dy[i] = (int)Math.Floor(SIN * (i + 1) + 0.5);
             }
             int x2, y2, red, green, blue, count;
             Bitmap b1 = b.Clone() as Bitmap;
