@@ -85,6 +85,15 @@ public class FilterTests
             Assert.InRange(Rgb(b, 4, 4).Item1, 101, 200);
             Assert.InRange(Rgb(b, 1, 1).Item1, 99, 100);
         }
+        // at 5 no whole quadrant around (3,3) fits in 9x9: the pixel keeps its value
+        foreach (var f in new ImageFiltersCall[] { (ref Bitmap x) => ImageFilters.MinRangeSmooth(ref x, 5),
+            (ref Bitmap x) => ImageFilters.SortedMedianFilter(ref x, 5), (ref Bitmap x) => ImageFilters.ModeFilter(ref x, 5),
+            (ref Bitmap x) => ImageFilters.Smooth(ref x, 5) })
+        {
+            b = Noisy();
+            Assert.True(f(ref b));
+            Assert.Equal((100, 100, 100), Rgb(b, 3, 3));
+        }
         b = Noisy();
         Assert.True(ImageFilters.RankFilter(ref b, 1, Severity.Maximum));
         Assert.Equal((255, 255, 255), Rgb(b, 3, 5));

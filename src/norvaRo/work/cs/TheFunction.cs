@@ -1177,6 +1177,7 @@ namespace ImageProcessing
                             a=i;
                         }
                     }
+                    if(temp==1000) continue;   //no whole quadrant inside: keep the pixel
                     int MinSR=0;
                     int MinSB=0;
                     int MinSG=0;
@@ -1378,6 +1379,7 @@ namespace ImageProcessing
                             k=i;
                         }
                     }//find the min space
+                    if(min==1000) continue;   //no whole quadrant inside: keep the pixel
 
                     int ix=0;
                     for(int x3=x1[k];x3<=x2[k];x3++)
@@ -1485,6 +1487,7 @@ namespace ImageProcessing
                             k=j;
                         }
                     }//find the min space
+                    if(min==1000) continue;   //no whole quadrant inside: keep the pixel
 
                     maxcountz=maxcountx=maxcounty=-1;
                     int j2;
@@ -2512,6 +2515,7 @@ namespace ImageProcessing
                             a=i;
                         }
                     }
+                    if(temp==1000) continue;   //no whole quadrant inside: keep the pixel
                     int sumR=0;
                     int sumG=0;
                     int sumB=0;
