@@ -105,6 +105,8 @@ public class GeometryTests
         Assert.True(ImageFilters.RadialRipple(ref b, 3, 2, 4, 0, 0));
         Assert.True(ImageFilters.Vortex(ref b, 3, 0, 0));
         AssertSame(Flat(12, 12, c), b);
+        Assert.True(ImageFilters.Polar(ref b, true, 40, 5, c));
+        AssertSame(Flat(82, 82, c), b);
 
         var m = Flat(12, 12, Color.Red);
         Assert.True(ImageFilters.Magnify(ref m));

@@ -2422,7 +2422,8 @@ namespace ImageProcessing
                     }
                 }
             DisposeAll(d, c, b2, b);
-            b = b3;
+            b = (Bitmap)b3.Clone();   //libgdiplus aborts when it turns a 24bits bitmap a Graphics has drawn on; a copy turns safely
+            b3.Dispose();
             if (inward)
                 b.RotateFlip(RotateFlipType.Rotate270FlipNone);
             else
