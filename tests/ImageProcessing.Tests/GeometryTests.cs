@@ -34,7 +34,7 @@ public class GeometryTests
     [Fact]
     public void SwirlTurnsAndEachPhaseGivesThePictureBackAtZero()
     {
-        foreach (Phase p in new[] { Phase.First, Phase.Second, Phase.Third, Phase.Fourth, Phase.Fifth })
+        foreach (Phase p in new[] { Phase.First, Phase.Second, Phase.Third, Phase.Fourth, Phase.Fifth, Phase.Sixth })
         {
             var b = Pattern(8, 8);
             ImageFilters.Swirl(ref b, 0, Color.Black, p);
@@ -75,8 +75,8 @@ public class GeometryTests
         Assert.Equal((0, 0, 0), Rgb(t, 0, 1));
         Assert.Equal((0, 0, 0), Rgb(t, 1, 1));
         Assert.Equal((128, 128, 128), Rgb(t, 2, 1));
-        Assert.Equal((113, 113, 113), Rgb(t, 3, 1));
-        Assert.Equal((28, 28, 28), Rgb(t, 4, 1));
+        Assert.Equal((255, 255, 255), Rgb(t, 3, 1));
+        Assert.Equal((0, 0, 0), Rgb(t, 4, 1));
         Assert.Equal((159, 159, 159), Rgb(t, 5, 1));
 
         var a = Flat(4, 4, Color.FromArgb(0, 0, 0, 0), PixelFormat.Format32bppArgb);

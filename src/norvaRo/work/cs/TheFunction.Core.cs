@@ -114,11 +114,11 @@ namespace ImageProcessing
         }
 
         /// <summary>
-        /// cubic B-spline over the 4x4 source pixels around (sx,sy), smoother than the others
+        /// bicubic: cubic convolution (a=-0.75) of the 4x4 source pixels around (sx,sy)
         /// </summary>
         public static void CopyPixel6(RgbBitmapBuffer target, RgbBitmapBuffer source, int x, int y, double sx, double sy)
         {
-            Interpolate((i, j, ch) => source[i, j, ch], (ch, v) => target[x, y, ch] = v, ColorChannel.Red, sx, sy, 4, BSpline);
+            Interpolate((i, j, ch) => source[i, j, ch], (ch, v) => target[x, y, ch] = v, ColorChannel.Red, sx, sy, 4, t => Cubic(t, -0.75));
         }
 
         /// <summary>
@@ -172,14 +172,6 @@ namespace ImageProcessing
             if (Math.Abs(t) >= 2) return 0;
             double p = Math.PI * t;
             return 2 * Math.Sin(p) * Math.Sin(p / 2) / (p * p);
-        }
-
-        private static double BSpline(double t)
-        {
-            t = Math.Abs(t);
-            if (t < 1) return (3 * t * t * t - 6 * t * t + 4) / 6;
-            if (t < 2) return (2 - t) * (2 - t) * (2 - t) / 6;
-            return 0;
         }
 
         /// <summary>
