@@ -142,11 +142,11 @@ namespace ImageProcessing
             return ChangePixels(ref b, fun, p);
         }
 
-        private static void ScalePixel(ref byte b,ref byte g, ref byte r,params double[] c1)
+        private static void ScalePixel(ref byte r,ref byte g, ref byte b,params double[] c1)
         {
-            b = ToByte(b * c1[0]);
+            r = ToByte(r * c1[0]);
             g = ToByte(g * c1[1]);
-            r = ToByte(r * c1[2]);
+            b = ToByte(b * c1[2]);
         }
 
         /// <summary>
@@ -158,7 +158,7 @@ namespace ImageProcessing
             return ChangePixels(ref b, fun, red, green, blue);
         }
 
-        private static void LookupPixel(ref byte b,ref byte g, ref byte r,params double[] c1)
+        private static void LookupPixel(ref byte r,ref byte g, ref byte b,params double[] c1)
         {
             b=(byte)c1[b];
             g=(byte)c1[g];
@@ -254,14 +254,14 @@ namespace ImageProcessing
             return Blur(ref b, p);
         }
 
-        private static void SepiaPixel(ref byte b,ref byte g, ref byte r,params double[] pArgs)
+        private static void SepiaPixel(ref byte r,ref byte g, ref byte b,params double[] pArgs)
         {
-            pArgs[4]=b;
+            pArgs[4]=r;
             pArgs[5]=g;
-            pArgs[6]=r;
-            b = ToByte(pArgs[4] * (pArgs[0] + pArgs[3]) + pArgs[5] * pArgs[1] + pArgs[6] * pArgs[2]);
+            pArgs[6]=b;
+            r = ToByte(pArgs[4] * (pArgs[0] + pArgs[3]) + pArgs[5] * pArgs[1] + pArgs[6] * pArgs[2]);
             g = ToByte(pArgs[4] * pArgs[0] + pArgs[5] * (pArgs[1] + pArgs[3]) + pArgs[6] * pArgs[2]);
-            r = ToByte(pArgs[4] * pArgs[0] + pArgs[5] * pArgs[1] + pArgs[6] * (pArgs[2] + pArgs[3]));
+            b = ToByte(pArgs[4] * pArgs[0] + pArgs[5] * pArgs[1] + pArgs[6] * (pArgs[2] + pArgs[3]));
         }
 
         /// <summary>
@@ -271,19 +271,19 @@ namespace ImageProcessing
         {
             double light=1+p/100;
             double demi=1-light;
-            double blue=0.3086*demi;
+            double red=0.3086*demi;
             double green=0.6094*demi;
-            double red=0.082*demi;
+            double blue=0.082*demi;
             PixelOperation fun=new PixelOperation(SepiaPixel);
             double[] args=new double[7];
-            args[0]=blue;
+            args[0]=red;
             args[1]=green;
-            args[2]=red;
+            args[2]=blue;
             args[3]=light;
             return ChangePixels(ref b,fun,args);
         }
 
-        private static void ClampedLookupPixel(ref byte b,ref byte g, ref byte r,params double[] pArgs)
+        private static void ClampedLookupPixel(ref byte r,ref byte g, ref byte b,params double[] pArgs)
         {
             b=ToByte(pArgs[b]);
             g=ToByte(pArgs[g]);
@@ -462,15 +462,15 @@ namespace ImageProcessing
         /// <summary>
         /// HSL -> RGB; hue in 0-360, saturation and lightness in 0-255.
         /// </summary>
-        public static void HslToRgb(int r,int g, int b, out byte new_r,out byte new_g,out byte new_b)
+        public static void HslToRgb(int hue,int saturation, int lightness, out byte new_r,out byte new_g,out byte new_b)
         {
-            int MAX;
-            double sat = g / 255.0;
-            double lum = b / 255.0;
+            int h;
+            double sat = saturation / 255.0;
+            double lum = lightness / 255.0;
             double q;
             double newR, newG, newB;
 
-            if (g == 0)
+            if (saturation == 0)
             {
                 newR = newG = newB = lum;
             }
@@ -485,56 +485,56 @@ namespace ImageProcessing
                     q = lum * (1.0 - sat) + sat;
                 }
                 double p = 2.0 * lum - q;
-                MAX = r + 120;
-                if(MAX>=360) MAX -= 360;
-                if (MAX < 60)
+                h = hue + 120;
+                if(h>=360) h -= 360;
+                if (h < 60)
                 {
-                    newR = p + (q - p) * MAX / 60.0;
+                    newR = p + (q - p) * h / 60.0;
                 }
-                else if (MAX < 180)
+                else if (h < 180)
                 {
                     newR = q;
                 }
-                else if (MAX < 240)
+                else if (h < 240)
                 {
-                    newR = p + (q - p) * (240 - MAX) / 60.0;
+                    newR = p + (q - p) * (240 - h) / 60.0;
                 }
                 else
                 {
                     newR = p;
                 }
 
-                MAX = r;
-                if (MAX < 60)
+                h = hue;
+                if (h < 60)
                 {
-                    newG = p + (q - p) * MAX / 60.0;
+                    newG = p + (q - p) * h / 60.0;
                 }
-                else if (MAX < 180)
+                else if (h < 180)
                 {
                     newG = q;
                 }
-                else if (MAX < 240)
+                else if (h < 240)
                 {
-                    newG = p + (q - p) * (240 - MAX) / 60.0;
+                    newG = p + (q - p) * (240 - h) / 60.0;
                 }
                 else
                 {
                     newG = p;
                 }
 
-                MAX = r - 120;
-                if(MAX<0) MAX += 360;
-                if (MAX < 60)
+                h = hue - 120;
+                if(h<0) h += 360;
+                if (h < 60)
                 {
-                    newB = p + (q - p) * MAX / 60.0;
+                    newB = p + (q - p) * h / 60.0;
                 }
-                else if (MAX < 180)
+                else if (h < 180)
                 {
                     newB = q;
                 }
-                else if (MAX < 240)
+                else if (h < 240)
                 {
-                    newB = p + (q - p) * (240 - MAX) / 60.0;
+                    newB = p + (q - p) * (240 - h) / 60.0;
                 }
                 else
                 {
@@ -552,17 +552,17 @@ namespace ImageProcessing
         /// <summary>
         /// RGB -> HSL; hue in 0-360, saturation and lightness in 0-255.
         /// </summary>
-        public static void RgbToHsl(byte B,byte G, byte R,out int MAX,out int MID, out int MIN)
+        public static void RgbToHsl(byte R,byte G, byte B,out int hue,out int saturation, out int lightness)
         {
-            double fB, fG, fR;
-            fB = B / 255.0;
-            fG = G / 255.0;
+            double fR, fG, fB;
             fR = R / 255.0;
+            fG = G / 255.0;
+            fB = B / 255.0;
 
             double H, S, L;
 
-            double fmaxValue = Math.Max(Math.Max(fB, fG), fR);
-            double fminValue = Math.Min(Math.Min(fB, fG), fR);
+            double fmaxValue = Math.Max(Math.Max(fR, fG), fB);
+            double fminValue = Math.Min(Math.Min(fR, fG), fB);
 
             double delta = fmaxValue - fminValue;
 
@@ -582,11 +582,11 @@ namespace ImageProcessing
                     S = (fmaxValue - fminValue) / (2 - fmaxValue - fminValue);
                 }
 
-                cr = (fmaxValue - fB) / (fmaxValue - fminValue);
+                cr = (fmaxValue - fR) / (fmaxValue - fminValue);
                 cg = (fmaxValue - fG) / (fmaxValue - fminValue);
-                cb = (fmaxValue - fR) / (fmaxValue - fminValue);
+                cb = (fmaxValue - fB) / (fmaxValue - fminValue);
 
-                if (fmaxValue == fB)
+                if (fmaxValue == fR)
                 {
                     H = cb - cg;
                 }
@@ -604,9 +604,9 @@ namespace ImageProcessing
                     H = H + 360;
                 }
             }
-            MAX = (int)H;
-            MID = (int)(S * 255);
-            MIN = (int)(L * 255);
+            hue = (int)H;
+            saturation = (int)(S * 255);
+            lightness = (int)(L * 255);
         }
 
         /// <summary>
@@ -680,16 +680,16 @@ namespace ImageProcessing
             return true;
         }
 
-        private static void HueShiftPixel(ref byte b,ref byte g, ref byte r,params double[] pArgs)
+        private static void HueShiftPixel(ref byte r,ref byte g, ref byte b,params double[] pArgs)
         {
             int h,s,l;
-            RgbToHsl(b,g,r,out h,out s,out l);
+            RgbToHsl(r,g,b,out h,out s,out l);
             h+=(int)pArgs[0];
             if(h>360)
                 h-=360;
             if(h<0)
                 h+=360;
-            HslToRgb(h,s,l,out b,out g,out r);
+            HslToRgb(h,s,l,out r,out g,out b);
         }
 
         /// <summary>
@@ -703,12 +703,12 @@ namespace ImageProcessing
             return ChangePixels(ref b,fun,degrees);
         }
 
-        private static void SaturatePixel(ref byte b,ref byte g, ref byte r,params double[] pArgs)
+        private static void SaturatePixel(ref byte r,ref byte g, ref byte b,params double[] pArgs)
         {
             int h,s,l;
-            RgbToHsl(b,g,r,out h,out s,out l);
+            RgbToHsl(r,g,b,out h,out s,out l);
             l=ToByte(l+pArgs[0]);
-            HslToRgb(h,s,l,out b,out g,out r);
+            HslToRgb(h,s,l,out r,out g,out b);
         }
 
         /// <summary>
