@@ -106,8 +106,7 @@ namespace ImageProcessing
         /// </summary>
         public static Boolean Invert(ref Bitmap b)
         {
-            PixelOperation fun = new PixelOperation(InvertPixel);
-            return ChangePixels(ref b, fun);
+            return ChangePixels(ref b, InvertPixel);
         }
 
         private static void GrayscalePixel(ref byte r,ref byte g, ref byte b,params double[] c1)
@@ -120,8 +119,7 @@ namespace ImageProcessing
         /// </summary>
         public static Boolean Grayscale(ref Bitmap b)
         {
-            PixelOperation fun = new PixelOperation(GrayscalePixel);
-            return ChangePixels(ref b, fun);
+            return ChangePixels(ref b, GrayscalePixel);
         }
 
         private static void AdjustBrightness(ref byte r,ref byte g, ref byte b,params double[] c1)
@@ -138,8 +136,7 @@ namespace ImageProcessing
         {
             if (p < 0 || p> 2) return false;
             p=(p-1)*255;
-            PixelOperation fun = new PixelOperation(AdjustBrightness);
-            return ChangePixels(ref b, fun, p);
+            return ChangePixels(ref b, AdjustBrightness, p);
         }
 
         private static void ScalePixel(ref byte r,ref byte g, ref byte b,params double[] c1)
@@ -154,8 +151,7 @@ namespace ImageProcessing
         /// </summary>
         public static Boolean ScaleChannels(ref Bitmap b, double blue, double green, double red)
         {
-            PixelOperation fun = new PixelOperation(ScalePixel);
-            return ChangePixels(ref b, fun, red, green, blue);
+            return ChangePixels(ref b, ScalePixel, red, green, blue);
         }
 
         private static void LookupPixel(ref byte r,ref byte g, ref byte b,params double[] c1)
@@ -176,8 +172,7 @@ namespace ImageProcessing
             double[] c1=new double[256];
             for(int i=0;i<256;i++)
                 c1[i]=ToByte((i-127.5)*p+127.5);
-            PixelOperation fun = new PixelOperation(LookupPixel);
-            return ChangePixels(ref b, fun, c1);
+            return ChangePixels(ref b, LookupPixel, c1);
         }
 
         /// <summary>
@@ -274,13 +269,12 @@ namespace ImageProcessing
             double red=0.3086*demi;
             double green=0.6094*demi;
             double blue=0.082*demi;
-            PixelOperation fun=new PixelOperation(SepiaPixel);
             double[] args=new double[7];
             args[0]=red;
             args[1]=green;
             args[2]=blue;
             args[3]=light;
-            return ChangePixels(ref b,fun,args);
+            return ChangePixels(ref b,SepiaPixel,args);
         }
 
         private static void ClampedLookupPixel(ref byte r,ref byte g, ref byte b,params double[] pArgs)
@@ -300,8 +294,7 @@ namespace ImageProcessing
             {
                 X[i]=Math.Min(255,Math.Pow(i/255.0,1/p)*255.0+0.5);
             }
-            PixelOperation fun=new PixelOperation(ClampedLookupPixel);
-            return ChangePixels(ref b,fun,X);
+            return ChangePixels(ref b,ClampedLookupPixel,X);
         }
 
         /// <summary>
@@ -699,8 +692,7 @@ namespace ImageProcessing
         {
             if(degrees<-359 | degrees>359)
                 return false;
-            PixelOperation fun=new PixelOperation(HueShiftPixel);
-            return ChangePixels(ref b,fun,degrees);
+            return ChangePixels(ref b,HueShiftPixel,degrees);
         }
 
         private static void SaturatePixel(ref byte r,ref byte g, ref byte b,params double[] pArgs)
@@ -717,8 +709,7 @@ namespace ImageProcessing
         public static Boolean Saturate(ref Bitmap b, int percent)
         {
             double amount=255.0*percent/100;
-            PixelOperation fun=new PixelOperation(SaturatePixel);
-            return ChangePixels(ref b,fun,amount);
+            return ChangePixels(ref b,SaturatePixel,amount);
         }
 
         /// <summary>
@@ -961,7 +952,6 @@ namespace ImageProcessing
             int h=b.Height;
             int w2=b2.Width;
             int h2=b2.Height;
-            double pi=Math.PI;
             double pos;
 
             RgbBitmapBuffer c1=new RgbBitmapBuffer(b);
@@ -972,7 +962,7 @@ namespace ImageProcessing
                 for(int i=0;i<w2;i++)
                 {
                     if(i+x<0|i+x>w-1) continue;
-                    pos=Math.Sin(j*pi/h2)*Math.Sin(i*pi/w2);
+                    pos=Math.Sin(j*Math.PI/h2)*Math.Sin(i*Math.PI/w2);
                     c1.SetPixelOffsets(i+x,j+y);
                     c2.SetPixelOffsets(i,j);
                     c1.Red=(byte)((1-pos)*c1.Red+pos*c2.Red);
@@ -1287,7 +1277,7 @@ namespace ImageProcessing
                         G/=count;
                         B/=count;
                         pen.Color=Color.FromArgb(R,G,B);
-                        graph.DrawLine(pen,(float)(x-cx),(float)j,(float)(x+cx),(float)j);
+                        graph.DrawLine(pen,(float)(x-cx),j,(float)(x+cx),j);
                     }
                 }
             }//for i
@@ -1708,8 +1698,8 @@ namespace ImageProcessing
             for (int y = 0; y < hi; y++)
                 for (int x = 0; x < wi; x++)
                 {
-                    dist = Math.Sqrt((double)((x - cx) * (x - cx) + (y - cy) * (y - cy)));
-                    ang = Math.Atan2((double)(y - cy), (double)(x - cx));
+                    dist = Math.Sqrt((x - cx) * (x - cx) + (y - cy) * (y - cy));
+                    ang = Math.Atan2(y - cy, x - cx);
                     steps = (int)(strength * dist * 0.1);
                     if (steps < 1) continue;
                     red = green = blue = count = 0;
@@ -1755,8 +1745,8 @@ namespace ImageProcessing
             for (int y = 0; y < hi; y++)
                 for (int x = 0; x < wi; x++)
                 {
-                    dist = Math.Sqrt((double)((x - cx) * (x - cx) + (y - cy) * (y - cy)));
-                    ang = Math.Atan2((double)(y - cy), (double)(x - cx));
+                    dist = Math.Sqrt((x - cx) * (x - cx) + (y - cy) * (y - cy));
+                    ang = Math.Atan2(y - cy, x - cx);
                     steps = (int)(Math.Sqrt(dist) * strength);
                     if (steps < 1) continue;
                     red = green = blue = count = 0;
@@ -1841,7 +1831,6 @@ namespace ImageProcessing
             int wi = b.Width;
             int hi = b.Height;
             int demi = 2;
-            double twist = times;
             if (x == 0 && y == 0)
             {
                 x = wi / 2;
@@ -1864,7 +1853,7 @@ namespace ImageProcessing
                 {
                     dist=Math.Sqrt((x2-x)*(x2-x)+(y2-y)*(y2-y));
                     ang=Math.Atan2(y2-y,x2-x);
-                    ang+=twist*dist;
+                    ang+=times*dist;
                     x3=dist*Math.Cos(ang)+x;
                     y3=dist*Math.Sin(ang)+y;
                     if(rect.Contains((float)x3,(float)y3))
@@ -2193,7 +2182,7 @@ namespace ImageProcessing
                                 cx=speed[a];
                             else
                                 cx=per-speed[a];
-                            graph.DrawLine(pen, (float)(x-cx), (float)j, (float)(x+cx), (float)j);
+                            graph.DrawLine(pen, (float)(x-cx), j, (float)(x+cx), j);
                         }
                     }
                 }
@@ -2546,8 +2535,7 @@ namespace ImageProcessing
         /// </summary>
         public static bool SoftenWithOutline(ref Bitmap b, int flag, float strength, Color background)
         {
-            bool result = Smooth(ref b, flag);
-            if (!result)
+            if (!Smooth(ref b, flag))
                 return false;
             Bitmap b2 = b.Clone() as Bitmap;
             Graphics graph = Graphics.FromImage(b);
@@ -2582,8 +2570,8 @@ namespace ImageProcessing
             for (int y = 0; y < hi; y++)
                 for (int x = 0; x < wi; x++)
                 {
-                    dist = Math.Sqrt((double)((x - cx) * (x - cx) + (y - cy) * (y - cy)));
-                    ang = Math.Atan2((double)(y - cy), (double)(x - cx)) * degree;
+                    dist = Math.Sqrt((x - cx) * (x - cx) + (y - cy) * (y - cy));
+                    ang = Math.Atan2(y - cy, x - cx) * degree;
                     dist = (int)(dist + 0.5) / ringSize * ringSize;
                     ang = (int)(ang + 0.5) / sector * sector / degree;
                     x3 = (int)(dist * Math.Cos(ang) + cx);
@@ -2611,8 +2599,8 @@ namespace ImageProcessing
             for (int y = 0; y < hi; y++)
                 for (int x = 0; x < wi; x++)
                 {
-                    dist = Math.Sqrt((double)((x - cx) * (x - cx) + (y - cy) * (y - cy)));
-                    ang = Math.Atan2((double)(y - cy), (double)(x - cx)) * degree;
+                    dist = Math.Sqrt((x - cx) * (x - cx) + (y - cy) * (y - cy));
+                    ang = Math.Atan2(y - cy, x - cx) * degree;
                     dist = (int)(dist + 0.5) / ringSize * ringSize;
                     ang = (int)(ang + 0.5) / sector * sector / degree;
                     x3 = (int)(dist * Math.Cos(ang) + cx);
@@ -3167,9 +3155,9 @@ namespace ImageProcessing
             for (int y = 0; y < hi; y++)
                 for (int x = 0; x < wi; x++)
                 {
-                    dist = Math.Sqrt((double)((x - cx) * (x - cx) + (y - cy) * (y - cy)));
+                    dist = Math.Sqrt((x - cx) * (x - cx) + (y - cy) * (y - cy));
                     if (dist > radius | dist < 1) continue;
-                    ang = Math.Atan2((double)(y - cy), (double)(x - cx));
+                    ang = Math.Atan2(y - cy, x - cx);
                     ang += amplitude * Math.Sin(2 * waves * dist / radius * Math.PI) / dist;
                     x3 = dist * Math.Cos(ang) + cx;
                     y3 = dist * Math.Sin(ang) + cy;
@@ -3255,8 +3243,8 @@ namespace ImageProcessing
             for (int y = 0; y < hi; y++)
                 for (int x = 0; x < wi; x++)
                 {
-                    dist = Math.Sqrt((double)((x - cx) * (x - cx) + (y - cy) * (y - cy)));
-                    ang = Math.Atan2((double)(y - cy), (double)(x - cx));
+                    dist = Math.Sqrt((x - cx) * (x - cx) + (y - cy) * (y - cy));
+                    ang = Math.Atan2(y - cy, x - cx);
                     x2 = x + (int)((ang + Math.PI) * 180 / Math.PI + 0.2 * dist) % size + size;
                     y2 = y;
                     if (x2 > 0 & x2 < wi & y2 > 0 & y2 < hi)
