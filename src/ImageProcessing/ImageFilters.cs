@@ -1823,26 +1823,26 @@ namespace ImageProcessing
         }
 
         /// <summary>
-        /// swirl around (x,y), 'times' is the turn per pixel of distance
+        /// swirl around (cx,cy), 'times' is the turn per pixel of distance
         /// </summary>
-        public static bool Ripple(ref Bitmap b, double times, int x, int y, Color origin)
+        public static bool Ripple(ref Bitmap b, double times, int cx, int cy, Color background)
         {
             if (b.PixelFormat != PixelFormat.Format24bppRgb) return false;
             int wi = b.Width;
             int hi = b.Height;
-            int demi = 2;
-            if (x == 0 && y == 0)
+            int k = 2;
+            if (cx == 0 && cy == 0)
             {
-                x = wi / 2;
-                y = hi / 2;
+                cx = wi / 2;
+                cy = hi / 2;
             }
-            Bitmap b2=new Bitmap(wi+demi*2,hi+demi*2,b.PixelFormat);
+            Bitmap b2=new Bitmap(wi+k*2,hi+k*2,b.PixelFormat);
             Graphics graph=Graphics.FromImage(b2);
-            graph.Clear(origin);
-            graph.DrawImageUnscaled(b,demi,demi);
+            graph.Clear(background);
+            graph.DrawImageUnscaled(b,k,k);
             graph.Dispose();
             graph=Graphics.FromImage(b);
-            graph.Clear(origin);
+            graph.Clear(background);
             graph.Dispose();
             RectangleF rect=new RectangleF(-1,-1,(wi+1),(hi+1));
             RgbBitmapBuffer c=new RgbBitmapBuffer(b2);
@@ -1851,15 +1851,15 @@ namespace ImageProcessing
             for(int y2=0;y2<hi;y2++)
                 for(int x2=0;x2<wi;x2++)
                 {
-                    dist=Math.Sqrt((x2-x)*(x2-x)+(y2-y)*(y2-y));
-                    ang=Math.Atan2(y2-y,x2-x);
+                    dist=Math.Sqrt((x2-cx)*(x2-cx)+(y2-cy)*(y2-cy));
+                    ang=Math.Atan2(y2-cy,x2-cx);
                     ang+=times*dist;
-                    x3=dist*Math.Cos(ang)+x;
-                    y3=dist*Math.Sin(ang)+y;
+                    x3=dist*Math.Cos(ang)+cx;
+                    y3=dist*Math.Sin(ang)+cy;
                     if(rect.Contains((float)x3,(float)y3))
                     {
-                        x3+=demi;
-                        y3+=demi;
+                        x3+=k;
+                        y3+=k;
                         CopyPixel2(d, c, x2, y2, x3, y3);
                     }
                 }
@@ -2248,28 +2248,28 @@ namespace ImageProcessing
         }
 
         /// <summary>
-        /// turn the inside of the circle around (red,green) with radius blue inside out
+        /// turn the inside of the circle of the given radius around (cx,cy) inside out
         /// </summary>
-        public static bool Twirl(ref Bitmap b, double red, double green, double blue, Color origin)
+        public static bool Twirl(ref Bitmap b, double cx, double cy, double radius, Color background)
         {
             if (b.PixelFormat != PixelFormat.Format24bppRgb) return false;
 
             int W = b.Width;
             int H = b.Height;
             int k = 2;
-            if (red == 0 && green == 0)
+            if (cx == 0 && cy == 0)
             {
-                red = W / 2.0;
-                green = H / 2.0;
+                cx = W / 2.0;
+                cy = H / 2.0;
             }
             Bitmap b1 = new Bitmap(W + k * 2, H + k * 2, b.PixelFormat);
             Graphics g1 = Graphics.FromImage(b1);
-            g1.Clear(origin);
+            g1.Clear(background);
             g1.DrawImageUnscaled(b, k, k);
             g1.Dispose();
             g1 = Graphics.FromImage(b);
-            if (origin != Color.Transparent)
-                g1.Clear(origin);
+            if (background != Color.Transparent)
+                g1.Clear(background);
             g1.Dispose();
             RectangleF rect = new RectangleF(-1, -1, W+1, H+1);
             double dist, ang, x3, y3;
@@ -2278,12 +2278,12 @@ namespace ImageProcessing
             for (int y = 0; y < H; y++)
                 for (int x = 0; x < W; x++)
                 {
-                    dist = Math.Sqrt((x - red) * (x - red) + (y - green) * (y - green));
-                    if (dist > blue) continue;
-                    dist = blue - dist;
-                    ang = Math.Atan2(y - green, x - red);
-                    x3 = dist * Math.Cos(ang) + red;
-                    y3 = dist * Math.Sin(ang) + green;
+                    dist = Math.Sqrt((x - cx) * (x - cx) + (y - cy) * (y - cy));
+                    if (dist > radius) continue;
+                    dist = radius - dist;
+                    ang = Math.Atan2(y - cy, x - cx);
+                    x3 = dist * Math.Cos(ang) + cx;
+                    y3 = dist * Math.Sin(ang) + cy;
                     if (rect.Contains((float)x3, (float)y3))
                     {
                         x3 += k;
