@@ -1004,17 +1004,17 @@ namespace ImageProcessing
                             if(x2<0|x2>wi-1) x3=x;
                             if(y2<0|y2>hi-1) y3=y;
                             c.SetPixelOffsets(x3,y3);
-                            MB+=c.Red*matrix2[j,i];
+                            MR+=c.Red*matrix2[j,i];
                             MG+=c.Green*matrix2[j,i];
-                            MR+=c.Blue*matrix2[j,i];
-                            mb+=c.Red*matrix[j,i];
+                            MB+=c.Blue*matrix2[j,i];
+                            mr+=c.Red*matrix[j,i];
                             mg+=c.Green*matrix[j,i];
-                            mr+=c.Blue*matrix[j,i];
+                            mb+=c.Blue*matrix[j,i];
                         }
                     d.SetPixelOffsets(x,y);
-                    d.Red = ToByte(Math.Sqrt(MB*MB+mb*mb));
+                    d.Red = ToByte(Math.Sqrt(MR*MR+mr*mr));
                     d.Green = ToByte(Math.Sqrt(MG*MG+mg*mg));
-                    d.Blue = ToByte(Math.Sqrt(MR*MR+mr*mr));
+                    d.Blue = ToByte(Math.Sqrt(MB*MB+mb*mb));
                 }
             DisposeAll(d,c,b0);
             return strength ? Invert(ref b): true;
