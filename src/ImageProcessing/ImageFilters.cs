@@ -178,11 +178,11 @@ namespace ImageProcessing
         /// <summary>
         /// sharpen with a diagonal matrix
         /// </summary>
-        public static Boolean Sharpen(ref Bitmap b,Boolean strength)
+        public static Boolean Sharpen(ref Bitmap b,Boolean invert)
         {
             int[,] w={{2,0,0},{0,-1,0},{0,0,-1}};
 
-            if(strength)
+            if(invert)
                 return ProcessWithMatrix(ref b,w,1,127) && Invert(ref b);
             else
                 return ProcessWithMatrix(ref b,w,1,127);
@@ -191,11 +191,11 @@ namespace ImageProcessing
         /// <summary>
         /// sharpen around the center pixel
         /// </summary>
-        public static Boolean SharpenCentered(ref Bitmap b,Boolean strength)
+        public static Boolean SharpenCentered(ref Bitmap b,Boolean invert)
         {
             int[,] w={{0,0,0},{0,1,0},{0,0,-1}};
 
-            if(strength)
+            if(invert)
                 return ProcessWithMatrix(ref b,w,1,127) && Invert(ref b);
             else
                 return ProcessWithMatrix(ref b,w,1,127);
@@ -204,10 +204,10 @@ namespace ImageProcessing
         /// <summary>
         /// diagonal sharpen
         /// </summary>
-        public static Boolean DiagonalSharpen(ref Bitmap b,Boolean strength)
+        public static Boolean DiagonalSharpen(ref Bitmap b,Boolean invert)
         {
             int[,] w={{0,0,0},{0,4,-1},{0,-1,-2}};
-            if(strength)
+            if(invert)
                 return ProcessWithMatrix(ref b,w,1,127) && Invert(ref b);
             else
                 return ProcessWithMatrix(ref b,w,1,127);
@@ -442,11 +442,11 @@ namespace ImageProcessing
         /// <summary>
         /// laplacian effect
         /// </summary>
-        public static Boolean Laplacian(ref Bitmap b,Boolean strength)
+        public static Boolean Laplacian(ref Bitmap b,Boolean invert)
         {
             int[,] w={{0,-1,0},{-1,4,-1},{0,-1,0}};
 
-            if(strength)
+            if(invert)
                 return ProcessWithMatrix(ref b,w,1,127) && Invert(ref b);
             else
                 return ProcessWithMatrix(ref b,w,1,127);
@@ -605,10 +605,10 @@ namespace ImageProcessing
         /// <summary>
         /// outline detection
         /// </summary>
-        public static Boolean  OutlineDetect(ref Bitmap b ,Boolean strength)
+        public static Boolean  OutlineDetect(ref Bitmap b ,Boolean invert)
         {
             int[,] w={{-1,-1,-1},{-1,8,-1},{-1,-1,-1}};
-            if(strength)
+            if(invert)
                 return ProcessWithMatrix(ref b,w,1,127) && Invert(ref b);
             else
                 return ProcessWithMatrix(ref b,w,1,127);
@@ -977,7 +977,7 @@ namespace ImageProcessing
         /// <summary>
         /// sobel edge detection
         /// </summary>
-        public static bool SobelEdge(ref Bitmap b, bool strength)
+        public static bool SobelEdge(ref Bitmap b, bool invert)
         {
             if (b.PixelFormat != PixelFormat.Format24bppRgb) return false;
             int wi=b.Width;
@@ -1017,7 +1017,7 @@ namespace ImageProcessing
                     d.Blue = ToByte(Math.Sqrt(MB*MB+mb*mb));
                 }
             DisposeAll(d,c,b0);
-            return strength ? Invert(ref b): true;
+            return invert ? Invert(ref b): true;
         }
 
         /// <summary>
@@ -3035,10 +3035,10 @@ namespace ImageProcessing
         /// <summary>
         /// edge enhancement
         /// </summary>
-        public static Boolean EdgeEnhance(ref Bitmap b, Boolean strength)
+        public static Boolean EdgeEnhance(ref Bitmap b, Boolean invert)
         {
             int[,] w={{-1,-1,-1},{-1,8,-1},{-1,-1,-1}};
-            if(strength)
+            if(invert)
                 return ProcessWithMatrix(ref b,w,1,255) && Invert(ref b);
             else
                 return ProcessWithMatrix(ref b,w,1,255);
@@ -3047,10 +3047,10 @@ namespace ImageProcessing
         /// <summary>
         /// 5x5 laplacian of gaussian
         /// </summary>
-        public static Boolean LaplacianOfGaussian(ref Bitmap b, Boolean strength)
+        public static Boolean LaplacianOfGaussian(ref Bitmap b, Boolean invert)
         {
             int[,] w={{-1,-2,-3,-2,-1},{-2,-3,-4,-3,-2},{-3,-4,60,-4,-3},{-2,-3,-4,-3,-2},{-1,-2,-3,-2,-1}};
-            if(strength)
+            if(invert)
                 return ProcessWithMatrix(ref b,w,1,255) && Invert(ref b);
             else
                 return ProcessWithMatrix(ref b,w,1,255);
