@@ -1291,13 +1291,13 @@ namespace ImageProcessing
         /// <summary>
         /// median of the quadrant around the pixel with the smallest color range
         /// </summary>
-        public static bool SortedMedianFilter(ref Bitmap b,int flag)
+        public static bool SortedMedianFilter(ref Bitmap b,int radius)
         {
             if (b.PixelFormat != PixelFormat.Format24bppRgb) return false;
-            if (flag < 1 || flag > 10) return false;
+            if (radius < 1 || radius > 10) return false;
             int wi=b.Width;
             int hi=b.Height;
-            int size=(flag+1)*(flag+1);
+            int size=(radius+1)*(radius+1);
             int[] demi=new int[4];
             Point[] pos=new Point[4];
             Rectangle rect=new Rectangle(0,0,wi-1,hi-1);
@@ -1318,25 +1318,25 @@ namespace ImageProcessing
             {
                 for(int x=0;x<wi;x++)
                 {
-                    pos[0].X=x-flag;
-                    pos[0].Y=y-flag;
-                    x1[0]=x-flag; x2[0]=x;
-                    y1[0]=y-flag; y2[0]=y;
+                    pos[0].X=x-radius;
+                    pos[0].Y=y-radius;
+                    x1[0]=x-radius; x2[0]=x;
+                    y1[0]=y-radius; y2[0]=y;
 
-                    pos[1].X=x+flag;
-                    pos[1].Y=y-flag;
-                    x1[1]=x; x2[1]=x+flag;
-                    y1[1]=y-flag; y2[1]=y;
+                    pos[1].X=x+radius;
+                    pos[1].Y=y-radius;
+                    x1[1]=x; x2[1]=x+radius;
+                    y1[1]=y-radius; y2[1]=y;
 
-                    pos[2].X=x+flag;
-                    pos[2].Y=y+flag;
-                    x1[2]=x; x2[2]=x+flag;
-                    y1[2]=y; y2[2]=y+flag;
+                    pos[2].X=x+radius;
+                    pos[2].Y=y+radius;
+                    x1[2]=x; x2[2]=x+radius;
+                    y1[2]=y; y2[2]=y+radius;
 
-                    pos[3].X=x-flag;
-                    pos[3].Y=y+flag;
-                    x1[3]=x-flag; x2[3]=x;
-                    y1[3]=y; y2[3]=y+flag;
+                    pos[3].X=x-radius;
+                    pos[3].Y=y+radius;
+                    x1[3]=x-radius; x2[3]=x;
+                    y1[3]=y; y2[3]=y+radius;
                     for(int i=0;i<=3;i++)
                     {
                         demi[i]=1000;
@@ -1399,10 +1399,10 @@ namespace ImageProcessing
         /// <summary>
         /// average of the most frequent brightness bin in the quadrant with the smallest color range
         /// </summary>
-        public static bool ModeFilter(ref Bitmap b,int flag)
+        public static bool ModeFilter(ref Bitmap b,int radius)
         {
             if (b.PixelFormat != PixelFormat.Format24bppRgb) return false;
-            if (flag < 1 || flag > 10) return false;
+            if (radius < 1 || radius > 10) return false;
             int wi=b.Width;
             int hi=b.Height;
             int[] demi=new int[4];
@@ -1425,25 +1425,25 @@ namespace ImageProcessing
             {
                 for(int x=0;x<wi;x++)
                 {
-                    pos[0].X=x-flag;
-                    pos[0].Y=y-flag;
-                    x1[0]=x-flag; x2[0]=x;
-                    y1[0]=y-flag; y2[0]=y;
+                    pos[0].X=x-radius;
+                    pos[0].Y=y-radius;
+                    x1[0]=x-radius; x2[0]=x;
+                    y1[0]=y-radius; y2[0]=y;
 
-                    pos[1].X=x+flag;
-                    pos[1].Y=y-flag;
-                    x1[1]=x; x2[1]=x+flag;
-                    y1[1]=y-flag; y2[1]=y;
+                    pos[1].X=x+radius;
+                    pos[1].Y=y-radius;
+                    x1[1]=x; x2[1]=x+radius;
+                    y1[1]=y-radius; y2[1]=y;
 
-                    pos[2].X=x+flag;
-                    pos[2].Y=y+flag;
-                    x1[2]=x; x2[2]=x+flag;
-                    y1[2]=y; y2[2]=y+flag;
+                    pos[2].X=x+radius;
+                    pos[2].Y=y+radius;
+                    x1[2]=x; x2[2]=x+radius;
+                    y1[2]=y; y2[2]=y+radius;
 
-                    pos[3].X=x-flag;
-                    pos[3].Y=y+flag;
-                    x1[3]=x-flag; x2[3]=x;
-                    y1[3]=y; y2[3]=y+flag;
+                    pos[3].X=x-radius;
+                    pos[3].Y=y+radius;
+                    x1[3]=x-radius; x2[3]=x;
+                    y1[3]=y; y2[3]=y+radius;
 
                     for(i=0;i<=3;i++)
                     {
@@ -1982,10 +1982,10 @@ namespace ImageProcessing
         /// usage of pixel is 4 bytes;
         /// box blur weighted by the alpha of each pixel
         /// </summary>
-        public static bool BoxBlurArgb(ref Bitmap b, int flag)
+        public static bool BoxBlurArgb(ref Bitmap b, int radius)
         {
             if (b.PixelFormat != PixelFormat.Format32bppArgb) return false;
-            if (flag < 1 | flag > 10) return false;
+            if (radius < 1 | radius > 10) return false;
             int width = b.Width;
             int height = b.Height;
             int alpha, red, green, blue, count;
@@ -1999,9 +1999,9 @@ namespace ImageProcessing
                 for (int x = 0; x < width; x++)
                 {
                     alpha = red = green = blue = count = 0;
-                    for (int i = y - flag; i <= y + flag; i++)
+                    for (int i = y - radius; i <= y + radius; i++)
                     {
-                        for (int j = x - flag; j <= x + flag; j++)
+                        for (int j = x - radius; j <= x + radius; j++)
                         {
                             if(j<0 | j > width-1 | i<0 | i > height-1)
                                 continue;
@@ -2025,24 +2025,24 @@ namespace ImageProcessing
         }
 
         /// <summary>
-        /// motion blur in the direction 'a' (degrees), weighted by alpha
+        /// motion blur in the direction 'angle' (degrees), weighted by alpha
         /// </summary>
-        public static bool GhostArgb(ref Bitmap b, int flag, double a)
+        public static bool GhostArgb(ref Bitmap b, int length, double angle)
         {
             if (b.PixelFormat != PixelFormat.Format32bppArgb) return false;
-            if (flag < 2) return false;
+            if (length < 2) return false;
             int wi=b.Width;
             int hi=b.Height;
-            a += 180;
-            double SIN = Math.Sin(a*Math.PI/180);
-            double COS = Math.Cos(a*Math.PI/180);
-            int[] dx = new int[flag];
-            int[] dy = new int[flag];
+            angle += 180;
+            double sin = Math.Sin(angle*Math.PI/180);
+            double cos = Math.Cos(angle*Math.PI/180);
+            int[] dx = new int[length];
+            int[] dy = new int[length];
             int i;
-            for (i = 0; i < flag; i++)
+            for (i = 0; i < length; i++)
             {
-                dx[i] = (int)Math.Floor(COS * (i + 1) + 0.5);
-                dy[i] = (int)Math.Floor(SIN * (i + 1) + 0.5);
+                dx[i] = (int)Math.Floor(cos * (i + 1) + 0.5);
+                dy[i] = (int)Math.Floor(sin * (i + 1) + 0.5);
             }
 
             int x2, y2, count, alpha, red, green, blue;
@@ -2059,7 +2059,7 @@ namespace ImageProcessing
                     green = c1.Green * c1.Alpha;
                     blue = c1.Blue * c1.Alpha;
                     count = 1;
-                    for (int j = 1; j <= flag; j++)
+                    for (int j = 1; j <= length; j++)
                     {
                         x2 = x + dx[j - 1];
                         y2 = y + dy[j - 1];
@@ -2533,9 +2533,9 @@ namespace ImageProcessing
         /// <summary>
         /// smooth, then draw the result with the given opacity over the background color
         /// </summary>
-        public static bool SoftenWithOutline(ref Bitmap b, int flag, float strength, Color background)
+        public static bool SoftenWithOutline(ref Bitmap b, int radius, float strength, Color background)
         {
-            if (!Smooth(ref b, flag))
+            if (!Smooth(ref b, radius))
                 return false;
             Bitmap b2 = b.Clone() as Bitmap;
             Graphics graph = Graphics.FromImage(b);
@@ -2905,23 +2905,23 @@ namespace ImageProcessing
         }
 
         /// <summary>
-        /// motion blur in the direction 'a' (degrees)
+        /// motion blur in the direction 'angle' (degrees)
         /// </summary>
-        public static bool Ghost(ref Bitmap b, int flag, double a)
+        public static bool Ghost(ref Bitmap b, int length, double angle)
         {
             if (b.PixelFormat != PixelFormat.Format24bppRgb) return false;
-            if (flag < 2) return false;
+            if (length < 2) return false;
             int wi = b.Width;
             int hi = b.Height;
-            a += 180;
-            double SIN = Math.Sin(a * Math.PI / 180);
-            double COS = Math.Cos(a * Math.PI / 180);
-            int[] dx = new int[flag];
-            int[] dy = new int[flag];
-            for (int i = 0; i < flag; i++)
+            angle += 180;
+            double sin = Math.Sin(angle * Math.PI / 180);
+            double cos = Math.Cos(angle * Math.PI / 180);
+            int[] dx = new int[length];
+            int[] dy = new int[length];
+            for (int i = 0; i < length; i++)
             {
-                dx[i] = (int)Math.Floor(COS * (i + 1) + 0.5);
-                dy[i] = (int)Math.Floor(SIN * (i + 1) + 0.5);
+                dx[i] = (int)Math.Floor(cos * (i + 1) + 0.5);
+                dy[i] = (int)Math.Floor(sin * (i + 1) + 0.5);
             }
             int x2, y2, red, green, blue, count;
             Bitmap b1 = b.Clone() as Bitmap;
@@ -2936,7 +2936,7 @@ namespace ImageProcessing
                     green = c1.Green;
                     blue = c1.Blue;
                     count = 1;
-                    for (int j = 1; j <= flag; j++)
+                    for (int j = 1; j <= length; j++)
                     {
                         x2 = x + dx[j - 1];
                         y2 = y + dy[j - 1];
