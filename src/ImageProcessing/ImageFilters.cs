@@ -1305,7 +1305,7 @@ namespace ImageProcessing
             int[] x2=new int[4];
             int[] y1=new int[4];
             int[] y2=new int[4];
-            int minx,miny,minz,maxx,maxy,maxz;
+            int MaxR,MinR,MaxG,MinG,MaxB,MinB;
             byte [] datax=new byte[size];
             byte [] datay=new byte[size];
             byte [] dataz=new byte[size];
@@ -1342,20 +1342,20 @@ namespace ImageProcessing
                         demi[i]=1000;
                         if(rect.Contains(pos[i]))
                         {
-                            maxx=maxy=maxz=0;
-                            minx=miny=minz=255;
+                            MaxG=MaxR=MaxB=0;
+                            MinG=MinR=MinB=255;
                             for(int x3=x1[i];x3<=x2[i];x3++)
                                 for(int y3=y1[i];y3<=y2[i];y3++)
                                 {
                                     c1.SetPixelOffsets(x3,y3);
-                                    if(c1.Red>maxz) maxz=c1.Red;
-                                    if(c1.Red<minz) minz=c1.Red;
-                                    if(c1.Green>maxx) maxx=c1.Green;
-                                    if(c1.Green<minx) minx=c1.Green;
-                                    if(c1.Blue>maxy) maxy=c1.Blue;
-                                    if(c1.Blue<miny) miny=c1.Blue;
+                                    if(c1.Red>MaxR) MaxR=c1.Red;
+                                    if(c1.Red<MinR) MinR=c1.Red;
+                                    if(c1.Green>MaxG) MaxG=c1.Green;
+                                    if(c1.Green<MinG) MinG=c1.Green;
+                                    if(c1.Blue>MaxB) MaxB=c1.Blue;
+                                    if(c1.Blue<MinB) MinB=c1.Blue;
                                 }
-                            demi[i]=(maxz-minz)+(maxx-minx)+(maxy-miny);
+                            demi[i]=(MaxR-MinR)+(MaxG-MinG)+(MaxB-MinB);
                         }
                     }//find the small space
 
@@ -1412,7 +1412,7 @@ namespace ImageProcessing
             int[] x2=new int[4];
             int[] y1=new int[4];
             int[] y2=new int[4];
-            int minx,miny,minz,maxx,maxy,maxz,i;
+            int MaxR,MinR,MaxG,MinG,MaxB,MinB,i;
             int[] datax=new int[16];
             int[] datay=new int[16];
             int[] dataz=new int[16];
@@ -1450,20 +1450,20 @@ namespace ImageProcessing
                         demi[i]=1000;
                         if(rect.Contains(pos[i]))
                         {
-                            maxx=maxy=maxz=0;
-                            minx=miny=minz=255;
+                            MaxG=MaxR=MaxB=0;
+                            MinG=MinR=MinB=255;
                             for(int x3=x1[i];x3<=x2[i];x3++)
                                 for(int y3=y1[i];y3<=y2[i];y3++)
                                 {
                                     c1.SetPixelOffsets(x3,y3);
-                                    if(c1.Red>maxz) maxz=c1.Red;
-                                    if(c1.Red<minz) minz=c1.Red;
-                                    if(c1.Green>maxx) maxx=c1.Green;
-                                    if(c1.Green<minx) minx=c1.Green;
-                                    if(c1.Blue>maxy) maxy=c1.Blue;
-                                    if(c1.Blue<miny) miny=c1.Blue;
+                                    if(c1.Red>MaxR) MaxR=c1.Red;
+                                    if(c1.Red<MinR) MinR=c1.Red;
+                                    if(c1.Green>MaxG) MaxG=c1.Green;
+                                    if(c1.Green<MinG) MinG=c1.Green;
+                                    if(c1.Blue>MaxB) MaxB=c1.Blue;
+                                    if(c1.Blue<MinB) MinB=c1.Blue;
                                 }
-                            demi[i]=(maxz-minz)+(maxx-minx)+(maxy-miny);
+                            demi[i]=(MaxR-MinR)+(MaxG-MinG)+(MaxB-MinB);
                         }
                     }//find the small space
 
