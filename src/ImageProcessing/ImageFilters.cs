@@ -1100,7 +1100,7 @@ namespace ImageProcessing
             int wi = b.Width;
             int hi = b.Height;
             int size=(m+1)*(m+1);
-            int[] demi=new int[4];
+            int[] range=new int[4];
             Point[] pos=new Point[4];
             Rectangle rect=new Rectangle(0,0,wi-1,hi-1);
             int[] x1=new int[4];
@@ -1138,7 +1138,7 @@ namespace ImageProcessing
                     
                     for(int k=0;k<=3;k++)
                     {
-                        demi[k]=1000;
+                        range[k]=1000;
                         if(rect.Contains(pos[k]))
                         {
                             MaxG=MaxR=MaxB=0;
@@ -1154,35 +1154,35 @@ namespace ImageProcessing
                                     if(c1.Blue>MaxB) MaxB=c1.Blue;
                                     if(c1.Blue<MinB) MinB=c1.Blue;
                                 }
-                            demi[k]=(MaxR-MinR)+(MaxG-MinG)+(MaxB-MinB);
+                            range[k]=(MaxR-MinR)+(MaxG-MinG)+(MaxB-MinB);
                         }
                     }
                     temp=1000;
                     int a=0;
                     for(int i=0;i<=3;i++)
                     {
-                        if(demi[i]<temp)
+                        if(range[i]<temp)
                         {
-                            temp=demi[i];
+                            temp=range[i];
                             a=i;
                         }
                     }
                     if(temp==1000) continue;   //no whole quadrant inside: keep the pixel
-                    int MinSR=0;
-                    int MinSB=0;
-                    int MinSG=0;
+                    int sumR=0;
+                    int sumB=0;
+                    int sumG=0;
                     for(int x3=x1[a];x3<=x2[a];x3++)
                         for(int y3=y1[a];y3<=y2[a];y3++)
                         {
                             c1.SetPixelOffsets(x3,y3);
-                            MinSR+=c1.Red;
-                            MinSG+=c1.Green;
-                            MinSB+=c1.Blue;
+                            sumR+=c1.Red;
+                            sumG+=c1.Green;
+                            sumB+=c1.Blue;
                         }
                     c2.SetPixelOffsets(x,y);
-                    c2.Red=ToByte(MinSR/size);
-                    c2.Green=ToByte(MinSG/size);
-                    c2.Blue=ToByte(MinSB/size);
+                    c2.Red=ToByte(sumR/size);
+                    c2.Green=ToByte(sumG/size);
+                    c2.Blue=ToByte(sumB/size);
                 }
             }
             DisposeAll(c2,c1,b0);
@@ -1298,7 +1298,7 @@ namespace ImageProcessing
             int wi=b.Width;
             int hi=b.Height;
             int size=(radius+1)*(radius+1);
-            int[] demi=new int[4];
+            int[] range=new int[4];
             Point[] pos=new Point[4];
             Rectangle rect=new Rectangle(0,0,wi-1,hi-1);
             int[] x1=new int[4];
@@ -1339,7 +1339,7 @@ namespace ImageProcessing
                     y1[3]=y; y2[3]=y+radius;
                     for(int i=0;i<=3;i++)
                     {
-                        demi[i]=1000;
+                        range[i]=1000;
                         if(rect.Contains(pos[i]))
                         {
                             MaxG=MaxR=MaxB=0;
@@ -1355,7 +1355,7 @@ namespace ImageProcessing
                                     if(c1.Blue>MaxB) MaxB=c1.Blue;
                                     if(c1.Blue<MinB) MinB=c1.Blue;
                                 }
-                            demi[i]=(MaxR-MinR)+(MaxG-MinG)+(MaxB-MinB);
+                            range[i]=(MaxR-MinR)+(MaxG-MinG)+(MaxB-MinB);
                         }
                     }//find the small space
 
@@ -1363,9 +1363,9 @@ namespace ImageProcessing
                     int k=0;
                     for(int i=0;i<=3;i++)
                     {
-                        if(demi[i]<min)
+                        if(range[i]<min)
                         {
-                            min=demi[i];
+                            min=range[i];
                             k=i;
                         }
                     }//find the min space
@@ -1405,7 +1405,7 @@ namespace ImageProcessing
             if (radius < 1 || radius > 10) return false;
             int wi=b.Width;
             int hi=b.Height;
-            int[] demi=new int[4];
+            int[] range=new int[4];
             Point[] pos=new Point[4];
             Rectangle rect=new Rectangle(0,0,wi-1,hi-1);
             int[] x1=new int[4];
@@ -1447,7 +1447,7 @@ namespace ImageProcessing
 
                     for(i=0;i<=3;i++)
                     {
-                        demi[i]=1000;
+                        range[i]=1000;
                         if(rect.Contains(pos[i]))
                         {
                             MaxG=MaxR=MaxB=0;
@@ -1463,7 +1463,7 @@ namespace ImageProcessing
                                     if(c1.Blue>MaxB) MaxB=c1.Blue;
                                     if(c1.Blue<MinB) MinB=c1.Blue;
                                 }
-                            demi[i]=(MaxR-MinR)+(MaxG-MinG)+(MaxB-MinB);
+                            range[i]=(MaxR-MinR)+(MaxG-MinG)+(MaxB-MinB);
                         }
                     }//find the small space
 
@@ -1471,9 +1471,9 @@ namespace ImageProcessing
                     int k=0;
                     for(int j=0;j<=3;j++)
                     {
-                        if(demi[j]<min)
+                        if(range[j]<min)
                         {
-                            min=demi[j];
+                            min=range[j];
                             k=j;
                         }
                     }//find the min space
@@ -2431,7 +2431,7 @@ namespace ImageProcessing
             int wi = b.Width;
             int hi = b.Height;
             int size=(m+1)*(m+1);
-            int[] demi=new int[4];
+            int[] range=new int[4];
             Point[] pos=new Point[4];
             Rectangle rect=new Rectangle(0,0,wi-1,hi-1);
             int[] x1=new int[4];
@@ -2473,7 +2473,7 @@ namespace ImageProcessing
 
                     for(int k=0;k<=3;k++)
                     {
-                        demi[k]=1000;
+                        range[k]=1000;
                         if(rect.Contains(pos[k]))
                         {
                             MaxG=MaxR=MaxB=0;
@@ -2492,16 +2492,16 @@ namespace ImageProcessing
                             rangeR[k]=MaxR-MinR;
                             rangeG[k]=MaxG-MinG;
                             rangeB[k]=MaxB-MinB;
-                            demi[k]=rangeR[k]+rangeG[k]+rangeB[k];
+                            range[k]=rangeR[k]+rangeG[k]+rangeB[k];
                         }
                     }
                     temp=1000;
                     int a=0;
                     for(int i=0;i<=3;i++)
                     {
-                        if(demi[i]<temp)
+                        if(range[i]<temp)
                         {
-                            temp=demi[i];
+                            temp=range[i];
                             a=i;
                         }
                     }
