@@ -805,40 +805,40 @@ namespace ImageProcessing
             switch (mode)
             {
                 case Quality.RGB:
-                    for (x = 0; x < h; x++)
-                        for (y = 0; y < w; y++)
+                    for (y = 0; y < h; y++)
+                        for (x = 0; x < w; x++)
                         {
-                            c2.SetPixelOffsets(y, x);
-                            c.SetPixelOffsets(y, x);
+                            c2.SetPixelOffsets(x, y);
+                            c.SetPixelOffsets(x, y);
                             c.Red = ToByte(c.Red + c2.Red);
                             c.Green = ToByte(c.Green + c2.Green);
                             c.Blue = ToByte(c.Blue + c2.Blue);
                         }
                     break;
                 case Quality.OnlyRed:
-                    for (x = 0; x < h; x++)
-                        for (y = 0; y < w; y++)
+                    for (y = 0; y < h; y++)
+                        for (x = 0; x < w; x++)
                         {
-                            c2.SetPixelOffsets(y, x);
-                            c.SetPixelOffsets(y, x);                            
+                            c2.SetPixelOffsets(x, y);
+                            c.SetPixelOffsets(x, y);                            
                             c.Red = ToByte(c.Red + c2.Red);
                         }
                     break;
                 case Quality.OnlyGreen:
-                    for (x = 0; x < h; x++)
-                        for (y = 0; y < w; y++)
+                    for (y = 0; y < h; y++)
+                        for (x = 0; x < w; x++)
                         {
-                            c2.SetPixelOffsets(y, x);
-                            c.SetPixelOffsets(y, x);                            
+                            c2.SetPixelOffsets(x, y);
+                            c.SetPixelOffsets(x, y);                            
                             c.Green = ToByte(c.Green + c2.Green);
                         }
                     break;
                 case Quality.OnlyBlue:
-                    for (x = 0; x < h; x++)
-                        for (y = 0; y < w; y++)
+                    for (y = 0; y < h; y++)
+                        for (x = 0; x < w; x++)
                         {
-                            c2.SetPixelOffsets(y, x);
-                            c.SetPixelOffsets(y, x);                            
+                            c2.SetPixelOffsets(x, y);
+                            c.SetPixelOffsets(x, y);                            
                             c.Blue = ToByte(c.Blue + c2.Blue);
                         }
                     break;
@@ -871,40 +871,40 @@ namespace ImageProcessing
             switch (mode)
             {
                 case Quality.RGB:
-                    for (x = top; x < bottom; x++)
-                        for (y = left; y < right; y++)
+                    for (y = top; y < bottom; y++)
+                        for (x = left; x < right; x++)
                         {
-                            c2.SetPixelOffsets(y - tarX, x - tarY);
-                            c1.SetPixelOffsets(y, x);
+                            c2.SetPixelOffsets(x - tarX, y - tarY);
+                            c1.SetPixelOffsets(x, y);
                             c1.Red = ToByte(c1.Red + c2.Red);
                             c1.Green = ToByte(c1.Green + c2.Green);
                             c1.Blue = ToByte(c1.Blue + c2.Blue);
                         }
                     break;
                 case Quality.OnlyRed:
-                    for (x = top; x < bottom; x++)
-                        for (y = left; y < right; y++)
+                    for (y = top; y < bottom; y++)
+                        for (x = left; x < right; x++)
                         {
-                            c2.SetPixelOffsets(y - tarX, x - tarY);
-                            c1.SetPixelOffsets(y, x);
+                            c2.SetPixelOffsets(x - tarX, y - tarY);
+                            c1.SetPixelOffsets(x, y);
                             c1.Red = ToByte(c1.Red + c2.Red);
                         }
                     break;
                 case Quality.OnlyGreen:
-                    for (x = top; x < bottom; x++)
-                        for (y = left; y < right; y++)
+                    for (y = top; y < bottom; y++)
+                        for (x = left; x < right; x++)
                         {
-                            c2.SetPixelOffsets(y - tarX, x - tarY);
-                            c1.SetPixelOffsets(y, x);
+                            c2.SetPixelOffsets(x - tarX, y - tarY);
+                            c1.SetPixelOffsets(x, y);
                             c1.Green = ToByte(c1.Green + c2.Green);
                         }
                     break;
                 case Quality.OnlyBlue:
-                    for (x = top; x < bottom; x++)
-                        for (y = left; y < right; y++)
+                    for (y = top; y < bottom; y++)
+                        for (x = left; x < right; x++)
                         {
-                            c2.SetPixelOffsets(y - tarX, x - tarY);
-                            c1.SetPixelOffsets(y, x);
+                            c2.SetPixelOffsets(x - tarX, y - tarY);
+                            c1.SetPixelOffsets(x, y);
                             c1.Blue = ToByte(c1.Blue + c2.Blue);
                         }
                     break;
