@@ -1021,14 +1021,14 @@ namespace ImageProcessing
         }
 
         /// <summary>
-        /// a checkerboard of t*t squares in two colors; with 'white' the first
+        /// a checkerboard of t*t squares in two colors; with 'random' the first
         /// color is replaced by random dark colors
         /// </summary>
         public static Bitmap CreateCheckerboard(int wi,int hi,int t,
-            Color c1,Color c2,bool white)
+            Color c1,Color c2,bool random)
         {
-            int x_left = wi / t+1;
-            int y_up = hi / t+1;            //number of squares across and down
+            int across = wi / t+1;
+            int down = hi / t+1;            //number of squares across and down
             SolidBrush brush1 = new SolidBrush(c1);
             SolidBrush brush2 = new SolidBrush(c2);
             SolidBrush brush;
@@ -1037,14 +1037,14 @@ namespace ImageProcessing
             Rectangle rec=new Rectangle(0,0,t,t);
             Bitmap b=new Bitmap(wi,hi,PixelFormat.Format24bppRgb);
             Graphics graph = Graphics.FromImage(b);
-            for (int x = 0; x < x_left; x++)
-                for (int y = 0; y < y_up; y++)
+            for (int x = 0; x < across; x++)
+                for (int y = 0; y < down; y++)
                 {
                     rec.X = t * x;
                     rec.Y = t * y;
                     if ((x+y) % 2 == 0)
                     {
-                        if (white)
+                        if (random)
                         {
                             do
                             {
@@ -1083,7 +1083,7 @@ namespace ImageProcessing
         }
 
         /// <summary>
-        /// white is false
+        /// random is false
         /// </summary>
         public static Bitmap CreateCheckerboard(int wi,int hi,int t,Color c1,Color c2)
         {
