@@ -298,16 +298,16 @@ namespace ImageProcessing
         }
 
         /// <summary>
-        /// scale the picture by 're' using the given interpolation
+        /// scale the picture by 'scale' using the given interpolation
         /// </summary>
-        public static Bitmap Resize(Bitmap b,float re,InterpolationMode mode)
+        public static Bitmap Resize(Bitmap b,float scale,InterpolationMode mode)
         {
             int wi=b.Width;
             int hi=b.Height;
-            Bitmap bu=new Bitmap((int)(wi*re),(int)(hi*re),b.PixelFormat);
+            Bitmap bu=new Bitmap((int)(wi*scale),(int)(hi*scale),b.PixelFormat);
             Graphics graph=Graphics.FromImage(bu);
             graph.InterpolationMode=mode;
-            graph.DrawImage(b,new RectangleF(0,0,wi*re,hi*re));
+            graph.DrawImage(b,new RectangleF(0,0,wi*scale,hi*scale));
             graph.Dispose();
             return bu;
         }
@@ -403,35 +403,35 @@ namespace ImageProcessing
         }
 
         /// <summary>
-        /// rotate the image by the given angle, the new corners are filled with bkcolor
+        /// rotate the image by the given angle, the new corners are filled with 'background'
         /// </summary>
-        public static Bitmap Rotate(Bitmap b,float re,
-            Color bkcolor)
+        public static Bitmap Rotate(Bitmap b,float angle,
+            Color background)
         {
             int wi=b.Width+2;
             int hi=b.Height+2;
             PixelFormat pixel;
-            if (bkcolor == Color.Transparent)
+            if (background == Color.Transparent)
                 pixel = PixelFormat.Format32bppArgb;
             else
                 pixel = b.PixelFormat;
             Bitmap b0 = new Bitmap(wi,hi,pixel);
             Graphics graph = Graphics.FromImage(b0);
-            graph.Clear(bkcolor);
+            graph.Clear(background);
             graph.DrawImageUnscaled(b,1,1);
             graph.Dispose();
             GraphicsPath p=new GraphicsPath();
             p.AddRectangle(new RectangleF(0,0,wi,hi));
             Matrix m=new Matrix();
-            m.Rotate(re);
+            m.Rotate(angle);
             RectangleF rect=p.GetBounds(m);
             int width = (int)rect.Width;
             int height = (int)rect.Height;
             Bitmap b2 = new Bitmap(width, height, pixel);
             graph = Graphics.FromImage(b2);
-            graph.Clear(bkcolor);
+            graph.Clear(background);
             graph.TranslateTransform(-rect.X, -rect.Y);
-            graph.RotateTransform(re);
+            graph.RotateTransform(angle);
             graph.InterpolationMode = InterpolationMode.HighQualityBilinear;
             graph.DrawImageUnscaled(b0, 0, 0);
             graph.Dispose();
