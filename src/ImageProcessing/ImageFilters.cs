@@ -1190,21 +1190,21 @@ namespace ImageProcessing
         }
 
         /// <summary>
-        /// wave effect, i is the width of a wave and e its period
+        /// wave effect, 'width' is the width of a wave and 'period' its period
         /// </summary>
-        public static bool DrawWaves(ref Bitmap b,State mode,int i,int e)
+        public static bool DrawWaves(ref Bitmap b,State mode,int width,int period)
         {
             if (b.PixelFormat != PixelFormat.Format24bppRgb) return false;
-            if (i<5 | i>20) return false;
-            if (e<5 | e> 60) return false;
+            if (width<5 | width>20) return false;
+            if (period<5 | period> 60) return false;
             int wi=b.Width;
             int hi=b.Height;
-            double a=i;              //W
-            double M=e;              //T
-            double[] speed=new double[e];   //speed[i]
-            int[] speed2=new int[e];        //speed[i]
+            double a=width;              //W
+            double M=period;              //T
+            double[] speed=new double[period];   //speed[i]
+            int[] speed2=new int[period];        //speed[i]
             int i2;
-            for(i2=0;i2<e;i2++)
+            for(i2=0;i2<period;i2++)
             {
                 switch(mode)
                 {
@@ -1245,21 +1245,21 @@ namespace ImageProcessing
             graph.SmoothingMode=SmoothingMode.AntiAlias;
             Pen pen=new Pen(Color.Black,1);
             RgbBitmapBuffer c1=new RgbBitmapBuffer(b2);
-            for(int x=0;x<wi-1+i;x+=i)
+            for(int x=0;x<wi-1+width;x+=width)
             {
                 reverse=!reverse;
                 for(int j=0;j<hi-1;j++)
                 {
                     int count=0;
                     int B=0,G=0,R=0,y1;
-                    int a1=j%e;
+                    int a1=j%period;
                     double cx;
                     if(reverse)
                     {
                         y1=speed2[a1];
                         cx=speed[a1];
                     }else{
-                        y1=i-speed2[a1];
+                        y1=width-speed2[a1];
                         cx=a-speed[a1];
                     }
                     for(int i1=x-y1;i1<=x+y1;i1++)
@@ -2085,15 +2085,15 @@ namespace ImageProcessing
         /// <summary>
         /// blinds effect: the columns are drawn as blocks of wave lines
         /// </summary>
-        public static bool Blinds(ref Bitmap b,State mode, int per, int period)
+        public static bool Blinds(ref Bitmap b,State mode, int width, int period)
         {
             if (b.PixelFormat != PixelFormat.Format24bppRgb) return false;
-            if (per < 5 | per > 20) return false;
+            if (width < 5 | width > 20) return false;
             if (period < 5 | period > 60) return false;
             int wi=b.Width;
             int hi=b.Height;
 
-            double W=per;
+            double W=width;
             double T=period;
             double[] speed=new double[period];
             int[] speed2=new int[period];
@@ -2140,7 +2140,7 @@ namespace ImageProcessing
             graph.SmoothingMode = SmoothingMode.AntiAlias;
             Pen pen=new Pen(Color.Black,1);
             RgbBitmapBuffer c1=new RgbBitmapBuffer(b2);
-            for (int x = 0; x < wi - 1 + per; x += per)
+            for (int x = 0; x < wi - 1 + width; x += width)
             {
                 reverse = !reverse;
                 int start = reverse ? 0 : -period / 2;
@@ -2156,7 +2156,7 @@ namespace ImageProcessing
                         if(reverse)
                             half = speed2[a];
                         else
-                            half = per - speed2[a];
+                            half = width - speed2[a];
                         for (int i = x - half; i <= x + half; i++)
                         {
                             if (i < 0 | i > wi - 1) continue;
@@ -2181,7 +2181,7 @@ namespace ImageProcessing
                             if(reverse)
                                 cx=speed[a];
                             else
-                                cx=per-speed[a];
+                                cx=width-speed[a];
                             graph.DrawLine(pen, (float)(x-cx), j, (float)(x+cx), j);
                         }
                     }
