@@ -142,7 +142,7 @@ namespace ImageProcessing
       long frequency = 0;
       QueryPerformanceCounter(ref counter);
       QueryPerformanceFrequency(ref frequency);
-      double seconds = (double)counter / (double)frequency;
+      double seconds = (double)counter / frequency;
       ElapsedMilliseconds = (seconds - PerfTimer.startSeconds) * 1000d;
     }
   }
