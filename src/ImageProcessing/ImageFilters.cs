@@ -17,7 +17,7 @@ namespace ImageProcessing
         public delegate void PixelOperation(ref byte r, ref byte g, ref byte b, params double[] param);
 
         /// <summary>
-        /// Make sure the byte,byte,byte have value from 0 to 255.
+        /// Clamp b to the range of a byte, 0 to 255.
         /// </summary>
         public static byte ToByte(int b)
         {
