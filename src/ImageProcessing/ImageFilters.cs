@@ -2755,8 +2755,8 @@ namespace ImageProcessing
             Blur(ref b0, radius);
             RgbBitmapBuffer c = new RgbBitmapBuffer(b0);
             RgbBitmapBuffer d = new RgbBitmapBuffer(b);
-            for (int y = 0; y < hi - 1; y++)
-                for (int x = 0; x < wi - 1; x++)
+            for (int y = 0; y < hi; y++)
+                for (int x = 0; x < wi; x++)
                 {
                     c.SetPixelOffsets(x, y);
                     d.SetPixelOffsets(x, y);
