@@ -3439,7 +3439,7 @@ namespace ImageProcessing
                 if (counts[i] > max)
                     max = counts[i];
             for (int i = 0; i < 256; i++)
-                counts[i] = counts[i] * 140 / max;
+                counts[i] = (int)((long)counts[i] * 140 / max);
             histogram = new Bitmap(275, 160, PixelFormat.Format24bppRgb);
             Graphics graph = Graphics.FromImage(histogram);
             graph.Clear(Color.AntiqueWhite);
