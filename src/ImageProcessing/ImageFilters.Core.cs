@@ -247,7 +247,7 @@ namespace ImageProcessing
             int hi = b.Height;
             Bitmap b2 = new Bitmap(wi, hi, PixelFormat.Format32bppArgb);
             Graphics graph = Graphics.FromImage(b2);
-            graph.DrawImageUnscaled(b, 0, 0);
+            graph.DrawImage(b, 0, 0, wi, hi);
             graph.Dispose();
             Argb32BitmapBuffer d = new Argb32BitmapBuffer(b2);
             for (int y = 0; y < hi; y++)
