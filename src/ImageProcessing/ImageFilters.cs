@@ -3465,6 +3465,7 @@ namespace ImageProcessing
                 else
                     graph.DrawLine(pen, 10 + 5 * i, 150, 10 + 5 * i, 152);
             }
+            pen.Dispose();
             graph.Dispose();
             return true;
         }
