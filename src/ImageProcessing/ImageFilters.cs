@@ -2187,6 +2187,7 @@ namespace ImageProcessing
                     }
                 }
             }//for i
+            pen.Dispose();
             DisposeAll(c1, graph, b2);
             return true;
         }
