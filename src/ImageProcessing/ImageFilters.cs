@@ -425,6 +425,7 @@ namespace ImageProcessing
             Matrix m=new Matrix();
             m.Rotate(angle);
             RectangleF rect=p.GetBounds(m);
+            DisposeAll(p, m);
             int width = (int)rect.Width;
             int height = (int)rect.Height;
             Bitmap b2 = new Bitmap(width, height, pixel);
