@@ -2345,7 +2345,9 @@ namespace ImageProcessing
             }
             sb.Dispose();
             graph.Dispose();
-            return new TextureBrush(tile);
+            TextureBrush brush = new TextureBrush(tile);
+            tile.Dispose();
+            return brush;
         }
 
         /// <summary>
